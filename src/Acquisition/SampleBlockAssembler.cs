@@ -39,8 +39,7 @@ public static class SampleBlockAssembler
             }
         }
 
-        SampleBlock result = new(channels, first.SampleRateHz, first.StartSampleIndex, first.Timestamp);
-        return result;
+        return new SampleBlock(channels, first.SampleRateHz, first.StartSampleIndex, first.Timestamp);
     }
 
     /// <summary>
